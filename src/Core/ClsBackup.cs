@@ -93,7 +93,7 @@ namespace GBackupSolution.Core
             SolutionName = Path.GetFileNameWithoutExtension(SolutionFile);
 
             settings = applicationObject.Globals.get_VariableExists("GBackupSolutionData")
-                                                ? ClsSetting.LoadFromString(applicationObject.Globals.get_VariableValue("GBackupSolutionData") as string)
+                                                ? ClsSetting.LoadFromString(applicationObject.Globals["GBackupSolutionData"] as string)
                                                 : ClsSetting.LoadDefault(); // Load default when no settings are stored
             
             ItemList = new List<ItemFile>();
@@ -109,7 +109,7 @@ namespace GBackupSolution.Core
         {
             try
             {
-                Thread t = new Thread(new ThreadStart(DoBackUp));
+                System.Threading.Thread t = new System.Threading.Thread(new ThreadStart(DoBackUp));
                 t.Start();
             }
             catch (Exception e)
