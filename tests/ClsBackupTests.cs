@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Ionic.Zip;
+using Xunit;
+
+namespace GBackupSolution.Tests
+{
+    /// <summary>Backs a small solution up through the Visual Studio stand-in, which loads the add-in and runs its command.</summary>
+    public class ClsBackupTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "GBackupSolutionTests", Guid.NewGuid().ToString("N"));
+        private readonly string sln;
+
+        public ClsBackupTests()
+        {
+            // Sol/App lists one missing file; Outer lies outside the solution folder; "Miscellaneous Files" is left out
+            sln = Write("Sol/Sol.sln", SlnLine("App", "App\\App.csproj") + SlnLine("Outer", Path.Combine(root, "Outer", "Outer.csproj"))
+                                       + SlnLine("Miscellaneous Files", "Misc\\Misc.csproj"));
+            Write("Sol/App/App.csproj", "<Project><ItemGroup><Compile Include=\"Program.cs\" /><Compile Include=\"Missing.cs\" />"
+                                        + "<Content Include=\"page.html\" /><EmbeddedResource Include=\"Properties/Resources.resx\" />"
+                                        + "<Reference Include=\"Lib\"><HintPath>../../lib/Lib.dll</HintPath></Reference></ItemGroup></Project>");
+            Write("Sol/App/Program.cs", "class Program\n{\n}\n");
+            Write("Sol/App/page.html", "<html></html>");
+            Write("Sol/App/Properties/Resources.resx", "<root>\n  <data name=\"Logo\" type=\"System.Resources.ResXFileRef, System.Windows.Forms\">\n"
+                                                       + "    <value>..\\Logo.png;System.Drawing.Bitmap, System.Drawing</value>\n  </data>\n</root>");
+            Write("Sol/App/Logo.png", "PNG");
+            Write("Sol/Sol.suo", "suo");
+            Write("Sol/Sol.user", "user");
+            Write("lib/Lib.dll", "MZ");
+            Write("Outer/Outer.csproj", "<Project><ItemGroup><Compile Include=\"Outer.cs\" /></ItemGroup></Project>");
+            Write("Outer/Outer.cs", "class Outer { }");
+            Write("Sol/Misc/Misc.csproj", "<Project><ItemGroup><Compile Include=\"Misc.cs\" /></ItemGroup></Project>");
+            Write("Sol/Misc/Misc.cs", "class Misc { }");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        #region Helpers
+
+        private static string SlnLine(string name, string path)
+        {
+            return "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"" + name + "\", \"" + path + "\", \"{" + Guid.NewGuid() + "}\"\nEndProject\n";
+        }
+
+        private string Write(string path, string text)
+        {
+            string file = Path.Combine(root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        /// <summary>Runs "Backup Solution" through the stand-in, from a folder that holds none of the solution's files.</summary>
+        private string Backup(string settings)
+        {
+            string settingsFile = Write("settings.xml", "<ClsSetting><OtherPromptDone>false</OtherPromptDone><BackupPath>"
+                                                        + Path.Combine(root, "out") + "</BackupPath>" + settings + "</ClsSetting>");
+            string studio = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VisualStudio.exe");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + studio + "\" \"" + sln + "\" \"" + settingsFile + "\"");
+            start.WorkingDirectory = Directory.CreateDirectory(Path.Combine(root, "cwd")).FullName;
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables.Remove("DISPLAY"); // a message box ends the process instead of waiting
+            using (Process studioProcess = Process.Start(start))
+            {
+                string output = studioProcess.StandardOutput.ReadToEnd();
+                Assert.True(studioProcess.WaitForExit(60000), output);
+                return output;
+            }
+        }
+
+        private ZipFile ReadBackup()
+        {
+            return ZipFile.Read(Directory.GetFiles(Path.Combine(root, "out"), "Sol_*.zip").Single());
+        }
+
+        #endregion
+
+        [Fact]
+        public void BackupSolutionZipsEveryListedFile()
+        {
+            Backup("");
+            using (ZipFile zip = ReadBackup())
+                Assert.Equal(new[] { "Sol/App/App.csproj", "Sol/App/Logo.png", "Sol/App/Program.cs",
+                                     "Sol/App/Properties/Resources.resx", "Sol/App/page.html", "Sol/Outer/Outer.cs", "Sol/Outer/Outer.csproj", "Sol/Sol.sln" },
+                             zip.EntryFileNames.OrderBy(n => n, StringComparer.Ordinal));
+        }
+    }
+}
