@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using Ionic.Zip;
 using Xunit;
 
@@ -79,6 +81,13 @@ namespace GBackupSolution.Tests
             return ZipFile.Read(Directory.GetFiles(Path.Combine(root, "out"), "Sol_*.zip").Single());
         }
 
+        /// <summary>The base64 body of the mail's part of that content type.</summary>
+        private static byte[] Part(string eml, string contentType)
+        {
+            Match part = Regex.Match(eml, "content-type: " + contentType + ".*?\r\n\r\n([A-Za-z0-9+/=\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return Convert.FromBase64String(part.Groups[1].Value);
+        }
+
         #endregion
 
         [Fact]
@@ -89,6 +98,31 @@ namespace GBackupSolution.Tests
                 Assert.Equal(new[] { "Sol/App/App.csproj", "Sol/App/Logo.png", "Sol/App/Program.cs",
                                      "Sol/App/Properties/Resources.resx", "Sol/App/page.html", "Sol/Outer/Outer.cs", "Sol/Outer/Outer.csproj", "Sol/Sol.sln" },
                              zip.EntryFileNames.OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void BackupSolutionMailsTheZipWithAReportThroughGmail()
+        {
+            // The Gmail stand-in that tests/run.sh starts writes each mail it accepts into this folder
+            string mailFolder = Environment.GetEnvironmentVariable("GMAIL_STANDIN_MAIL");
+            string[] before = Directory.GetFiles(mailFolder, "*.eml");
+            Backup("<OtherBackupLocally>false</OtherBackupLocally><GmailSmtpHost>localhost</GmailSmtpHost><GmailUsername>someone</GmailUsername>"
+                   + "<GmailPassword>app-password</GmailPassword><GmailToOther>true</GmailToOther><Gmail2OtherEmail>friend@mail.example</Gmail2OtherEmail>"
+                   + "<GmailSubject>Backup of $N</GmailSubject>");
+            string eml = File.ReadAllText(Directory.GetFiles(mailFolder, "*.eml").Except(before).Single());
+
+            Assert.Contains("\r\nFrom: someone@gmail.com\r\n", eml);
+            Assert.Contains("\r\nTo: friend@mail.example\r\n", eml);
+            Assert.Contains("\r\nCc: someone@gmail.com\r\n", eml);
+            Assert.Contains("\r\nSubject: Backup of Sol\r\n", eml);
+            string report = Encoding.UTF8.GetString(Part(eml, "text/html"));
+            using (ZipFile zip = ZipFile.Read(new MemoryStream(Part(eml, "application/zip"))))
+            {
+                Assert.Equal(8, zip.Count);
+                Assert.Contains("<b>8</b> files.", report);
+                foreach (string entry in zip.EntryFileNames.Where(e => !e.EndsWith(".sln")))
+                    Assert.Contains("<td>" + Path.GetFileName(entry) + "</td>", report);
+            }
         }
     }
 }

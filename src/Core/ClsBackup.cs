@@ -441,7 +441,7 @@ namespace GBackupSolution.Core
                            Copyright &#169; 2010 by <a href='http://www.author.example' target=_blank >Backup Author</a>.  Contact to me via email:<a href=`mailto:author@mail.example`> author@mail.example</a>   
                          </td>
                     </tr>   
-                    </body></html>");
+                    </body></html>".Replace("`", "\""));
                 objMessage.Body = sb.ToString();
 
                 Attachment attachFile = new Attachment(BackupFile);
@@ -451,7 +451,7 @@ namespace GBackupSolution.Core
                 objClient.EnableSsl = true;
                 objClient.UseDefaultCredentials = false;
                 objClient.Credentials = new NetworkCredential(strGmail, settings.GmailPassword);
-                objClient.Host = "smtp.gmail.com";
+                objClient.Host = settings.GmailSmtpHost;
                 objClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                 objClient.Timeout = int.MaxValue;
                 objClient.Send(objMessage);

@@ -20,6 +20,7 @@ namespace GBackupSolution.Core
         public string BackupPath { get; set; }
         public string BackupName { get; set; }
 
+        public string GmailSmtpHost { get; set; }
         public string GmailUsername { get; set; }
         public string GmailPassword { get; set; }
         public bool GmailToOther { get; set; }
@@ -37,6 +38,7 @@ namespace GBackupSolution.Core
             BackupIncludeUserStt = false;
             BackupPath = Path.Combine("$P", "Backup");
             BackupName = "$N_$Date.zip";
+            GmailSmtpHost = "smtp.gmail.com";
             GmailUsername = "";
             GmailPassword = "";
             GmailToOther = false;
