@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using GBackupSolution.Core;
 using Ionic.Zip;
 using Xunit;
 
@@ -81,6 +84,15 @@ namespace GBackupSolution.Tests
             return ZipFile.Read(Directory.GetFiles(Path.Combine(root, "out"), "Sol_*.zip").Single());
         }
 
+        private static string Read(ZipFile zip, string entry)
+        {
+            using (MemoryStream content = new MemoryStream())
+            {
+                zip[entry].Extract(content);
+                return Encoding.UTF8.GetString(content.ToArray());
+            }
+        }
+
         /// <summary>The base64 body of the mail's part of that content type.</summary>
         private static byte[] Part(string eml, string contentType)
         {
@@ -123,6 +135,47 @@ namespace GBackupSolution.Tests
                 foreach (string entry in zip.EntryFileNames.Where(e => !e.EndsWith(".sln")))
                     Assert.Contains("<td>" + Path.GetFileName(entry) + "</td>", report);
             }
+        }
+
+        [Fact]
+        public void BackupSolutionWithEveryOptionAddsReferencesUserFilesAndAPassword()
+        {
+            Backup("<BackupIncludeRef>true</BackupIncludeRef><BackupIncludeUserStt>true</BackupIncludeUserStt><BackupPass>secret</BackupPass>");
+            Assert.Empty(Directory.GetFiles(root, "*.bk", SearchOption.AllDirectories));
+            using (ZipFile zip = ReadBackup())
+            {
+                Assert.Contains("Sol/App/References/Lib.dll", zip.EntryFileNames);
+                Assert.Contains("Sol/Sol.suo", zip.EntryFileNames);
+                Assert.Contains("Sol/Sol.user", zip.EntryFileNames);
+                Assert.Throws<BadPasswordException>(() => zip["Sol/App/Program.cs"].Extract(Stream.Null));
+                zip.Password = "secret";
+                Assert.Equal("class Program\n{\n}\n", Read(zip, "Sol/App/Program.cs"));
+                Assert.Contains("<HintPath>" + Path.Combine("References", "Lib.dll") + "</HintPath>", Read(zip, "Sol/App/App.csproj"));
+                Assert.Contains("\"" + Path.Combine("Outer", "Outer.csproj") + "\"", Read(zip, "Sol/Sol.sln"));
+            }
+        }
+
+        [Fact]
+        public void GetFormatStringFillsEachFieldAndKeepsDateWhole()
+        {
+            ClsBackup backup = new ClsBackup(VisualStudio.Program.Open(sln, null));
+            DateTime before = DateTime.Now;
+            string text = backup.GetFormatString("$N|$P|$Date|$Y|$M|$D|$h|$m|$s");
+            DateTime after = DateTime.Now;
+            Func<DateTime, string> expected = dt => "Sol|" + Path.GetDirectoryName(sln) + dt.ToString("|yyyyMMdd_HHmm|yyyy|MM|dd|HH|mm|ss");
+            Assert.Contains(text, new[] { expected(before), expected(after) });
+        }
+
+        [Fact]
+        public void ByteFormatterPicksTheUnitAtEachEdge()
+        {
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.Equal("1023 b", ClsBackup.ByteFormatter.ToString(1023));
+            Assert.Equal("1 KB", ClsBackup.ByteFormatter.ToString(1024));
+            Assert.Equal("1024 KB", ClsBackup.ByteFormatter.ToString(1024 * 1024 - 1));
+            Assert.Equal("1 MB", ClsBackup.ByteFormatter.ToString(1024 * 1024));
+            Assert.Equal("1,024 MB", ClsBackup.ByteFormatter.ToString(1024L * 1024 * 1024 - 1));
+            Assert.Equal("1 GB", ClsBackup.ByteFormatter.ToString(1024L * 1024 * 1024));
         }
     }
 }

@@ -538,8 +538,8 @@ namespace GBackupSolution.Core
             const long GB = MB * KB;
             const string BFormatPattern = "{0} b";
             const string KBFormatPattern = "{0:0} KB";
-            const string MBFormatPattern = "{0:0,###} MB";
-            const string GBFormatPattern = "{0:0,###.###} GB";
+            const string MBFormatPattern = "{0:#,##0} MB";
+            const string GBFormatPattern = "{0:#,##0.###} GB";
 
             public static string ToString(long size)
             {
