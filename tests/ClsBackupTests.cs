@@ -61,7 +61,7 @@ namespace GBackupSolution.Tests
         }
 
         /// <summary>Runs "Backup Solution" through the stand-in, from a folder that holds none of the solution's files.</summary>
-        private string Backup(string settings)
+        private void Backup(string settings)
         {
             string settingsFile = Write("settings.xml", "<ClsSetting><OtherPromptDone>false</OtherPromptDone><BackupPath>"
                                                         + Path.Combine(root, "out") + "</BackupPath>" + settings + "</ClsSetting>");
@@ -75,7 +75,6 @@ namespace GBackupSolution.Tests
             {
                 string output = studioProcess.StandardOutput.ReadToEnd();
                 Assert.True(studioProcess.WaitForExit(60000), output);
-                return output;
             }
         }
 

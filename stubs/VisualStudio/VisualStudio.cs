@@ -126,9 +126,9 @@ namespace VisualStudio
                 Array custom = new object[0];
                 commandNames.Clear();
                 ((IDTExtensibility2)connect).OnConnection(dte, ext_ConnectMode.ext_cm_UISetup, addIn, ref custom);
+                IDTCommandTarget target = (IDTCommandTarget)connect;
                 foreach (string commandName in commandNames)
                 {
-                    IDTCommandTarget target = (IDTCommandTarget)connect;
                     vsCommandStatus status = vsCommandStatus.vsCommandStatusUnsupported;
                     object commandText = null;
                     target.QueryStatus(commandName, vsCommandStatusTextWanted.vsCommandStatusTextWantedNone, ref status, ref commandText);
