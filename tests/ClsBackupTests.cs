@@ -144,6 +144,7 @@ namespace GBackupSolution.Tests
             using (ZipFile zip = ReadBackup())
             {
                 Assert.Contains("Sol/App/References/Lib.dll", zip.EntryFileNames);
+                Assert.Equal(EncryptionAlgorithm.WinZipAes256, zip["Sol/App/Program.cs"].Encryption);
                 Assert.Contains("Sol/Sol.suo", zip.EntryFileNames);
                 Assert.Contains("Sol/Sol.user", zip.EntryFileNames);
                 Assert.Throws<BadPasswordException>(() => zip["Sol/App/Program.cs"].Extract(Stream.Null));

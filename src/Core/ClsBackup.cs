@@ -284,7 +284,7 @@ namespace GBackupSolution.Core
                     if (!String.IsNullOrEmpty(settings.BackupPass))
                     {
                         zip.Password = settings.BackupPass;
-                        zip.Encryption = EncryptionAlgorithm.PkzipWeak;
+                        zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                     }
 
                     foreach (ItemFile item in ItemList)
