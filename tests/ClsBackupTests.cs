@@ -139,6 +139,7 @@ namespace GBackupSolution.Tests
         [Fact]
         public void BackupSolutionWithEveryOptionAddsReferencesUserFilesAndAPassword()
         {
+            Write("Sol/Sol.sln.bk", "left by a backup that failed");
             Backup("<BackupIncludeRef>true</BackupIncludeRef><BackupIncludeUserStt>true</BackupIncludeUserStt><BackupPass>secret</BackupPass>");
             Assert.Empty(Directory.GetFiles(root, "*.bk", SearchOption.AllDirectories));
             using (ZipFile zip = ReadBackup())

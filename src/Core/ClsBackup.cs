@@ -177,8 +177,9 @@ namespace GBackupSolution.Core
 
                     if (isRoot && !NeedToReplace)
                     {
-                        if (!File.Exists(SolutionFileBackup))
-                            File.Copy(SolutionFile, SolutionFileBackup);
+                        if (File.Exists(SolutionFileBackup))
+                            File.Delete(SolutionFileBackup);
+                        File.Copy(SolutionFile, SolutionFileBackup);
                         
                         StreamReader sr = new StreamReader(SolutionFileBackup);
                         string spath = sr.ReadToEnd();
