@@ -25,6 +25,7 @@ namespace GBackupSolution.Tests
                                        + SlnLine("Miscellaneous Files", "Misc\\Misc.csproj"));
             Write("Sol/App/App.csproj", "<Project><ItemGroup><Compile Include=\"Program.cs\" /><Compile Include=\"Missing.cs\" />"
                                         + "<Content Include=\"page.html\" /><EmbeddedResource Include=\"Properties/Resources.resx\" />"
+                                        + "<Reference Include=\"Gone\"><HintPath>../../lib/Gone.dll</HintPath></Reference>"
                                         + "<Reference Include=\"Lib\"><HintPath>../../lib/Lib.dll</HintPath></Reference></ItemGroup></Project>");
             Write("Sol/App/Program.cs", "class Program\n{\n}\n");
             Write("Sol/App/page.html", "<html></html>");
@@ -145,6 +146,7 @@ namespace GBackupSolution.Tests
             using (ZipFile zip = ReadBackup())
             {
                 Assert.Contains("Sol/App/References/Lib.dll", zip.EntryFileNames);
+                Assert.Contains("Sol/App/Logo.png", zip.EntryFileNames); // the missing Gone.dll before Lib.dll moves nothing
                 Assert.Equal(EncryptionAlgorithm.WinZipAes256, zip["Sol/App/Program.cs"].Encryption);
                 Assert.Contains("Sol/Sol.suo", zip.EntryFileNames);
                 Assert.Contains("Sol/Sol.user", zip.EntryFileNames);

@@ -242,8 +242,8 @@ namespace GBackupSolution.Core
                             string s1 = reg;
                             foreach (Match mt in mtchRef)
                             {
-                                AddItemWithHierarchialStructure(mt.Groups[1].Value, fileProj, projName, true);
-                                ItemList[ItemList.Count - 1].HieraryPath = "References";
+                                if (AddItemWithHierarchialStructure(mt.Groups[1].Value, fileProj, projName, true))
+                                    ItemList[ItemList.Count - 1].HieraryPath = "References";
                                 s1 = s1.Replace(mt.Groups[1].Value, Path.Combine("References", Path.GetFileName(mt.Groups[1].Value)));
                             }
                             if (File.Exists(fileProj + ".bk")) File.Delete(fileProj + ".bk");
@@ -500,17 +500,18 @@ namespace GBackupSolution.Core
         }
 
 
-        private void AddItemWithHierarchialStructure(string itemPath, string projPath, string projName, bool bIsResource)
+        private bool AddItemWithHierarchialStructure(string itemPath, string projPath, string projName, bool bIsResource)
         {
             ItemFile item = File.Exists(itemPath) ? new ItemFile(itemPath) : new ItemFile(Path.Combine(Path.GetDirectoryName(projPath), itemPath));
 
-            if (!File.Exists(item.Path)) return;
+            if (!File.Exists(item.Path)) return false;
 
             item.ProjectName = projName;
             item.HieraryPath = item.Path.Substring(Directory.GetParent(projPath).FullName.Length + 1).
                                 Replace(Path.GetFileName(itemPath), "");
             if (bIsResource) item.LineCount = item.CharCount = 0;
             ItemList.Add(item);
+            return true;
         }
 
         public string GetFormatString(string strOrignal)
