@@ -177,9 +177,7 @@ namespace GBackupSolution.Core
 
                     if (isRoot && !NeedToReplace)
                     {
-                        if (File.Exists(SolutionFileBackup))
-                            File.Delete(SolutionFileBackup);
-                        File.Copy(SolutionFile, SolutionFileBackup);
+                        File.Copy(SolutionFile, SolutionFileBackup, true);
                         
                         StreamReader sr = new StreamReader(SolutionFileBackup);
                         string spath = sr.ReadToEnd();
