@@ -180,15 +180,15 @@ namespace GBackupSolution.Core
                         File.Copy(SolutionFile, SolutionFileBackup, true);
                         
                         StreamReader sr = new StreamReader(SolutionFileBackup);
-                        string spath = sr.ReadToEnd();
+                        string slnText = sr.ReadToEnd();
                         sr.Close();
                         sr.Dispose();
 
                         File.Delete(SolutionFileBackup);
-                        spath = spath.Replace(fileProj.Substring(0, Directory.GetParent(fileProj).Parent.FullName.Length + 1), "");
+                        slnText = slnText.Replace(fileProj.Substring(0, Directory.GetParent(fileProj).Parent.FullName.Length + 1), "");
 
                         StreamWriter sw = new StreamWriter(SolutionFileBackup);
-                        sw.Write(spath);
+                        sw.Write(slnText);
                         sw.Close();
                         sw.Dispose();
 
@@ -197,32 +197,32 @@ namespace GBackupSolution.Core
 
                     projName = Directory.GetParent(fileProj).Name;
                     StreamReader sReader = new StreamReader(fileProj);
-                    string reg = sReader.ReadToEnd();
+                    string projText = sReader.ReadToEnd();
                     
                     // Get all .cs file
                     Regex regex = new Regex("<Compile Include=\"(.*?)\"", RegexOptions.Singleline);
-                    MatchCollection mtchC = regex.Matches(reg);
+                    MatchCollection mtchC = regex.Matches(projText);
                     foreach (Match mtch in mtchC)
                         AddItemWithHierarchialStructure(mtch.Groups[1].Value, fileProj, projName, false);
 
 
                     // Get all .htm, .html, .xml, .css, ... files
                     regex = new Regex("<Content Include=\"(.*?)\"", RegexOptions.Singleline);
-                    MatchCollection mtchF = regex.Matches(reg);
+                    MatchCollection mtchF = regex.Matches(projText);
                     foreach (Match mtch in mtchF)
                         AddItemWithHierarchialStructure(mtch.Groups[1].Value, fileProj, projName, false);
                     
                     
                     // Get embedded resources and the files they reference
                     regex = new Regex("<EmbeddedResource Include=\"(.*?)\"", RegexOptions.Singleline);
-                    MatchCollection mtchR = regex.Matches(reg);
+                    MatchCollection mtchR = regex.Matches(projText);
                     foreach (Match mtch in mtchR)
                     {
                         AddItemWithHierarchialStructure(mtch.Groups[1].Value, fileProj, projName, true);
                         StreamReader sl = new StreamReader(ItemList[ItemList.Count - 1].Path);
-                        string noname = sl.ReadToEnd();
+                        string resxText = sl.ReadToEnd();
                         regex = new Regex("<data name=\".*?\">\\r?\\n?[ \\t]*<value>..\\\\(.*?);.*?>\\r?\\n?[ \\t]*</data>");
-                        MatchCollection mtchLn = regex.Matches(noname);
+                        MatchCollection mtchLn = regex.Matches(resxText);
                         foreach (Match ln in mtchLn)
                         {
                             AddItemWithHierarchialStructure(ln.Groups[1].Value, fileProj, projName, true);
@@ -234,19 +234,19 @@ namespace GBackupSolution.Core
                     if (settings.BackupIncludeRef)
                     {
                         regex = new Regex("<HintPath>(.*?)</HintPath>", RegexOptions.Singleline);
-                        MatchCollection mtchRef = regex.Matches(reg);
+                        MatchCollection mtchRef = regex.Matches(projText);
                         if (mtchRef.Count > 0)
                         {
-                            string s1 = reg;
+                            string projTextWithRefs = projText;
                             foreach (Match mt in mtchRef)
                             {
                                 if (AddItemWithHierarchialStructure(mt.Groups[1].Value, fileProj, projName, true))
                                     ItemList[ItemList.Count - 1].HieraryPath = "References";
-                                s1 = s1.Replace(mt.Groups[1].Value, Path.Combine("References", Path.GetFileName(mt.Groups[1].Value)));
+                                projTextWithRefs = projTextWithRefs.Replace(mt.Groups[1].Value, Path.Combine("References", Path.GetFileName(mt.Groups[1].Value)));
                             }
                             if (File.Exists(fileProj + ".bk")) File.Delete(fileProj + ".bk");
                             StreamWriter sw = new StreamWriter(fileProj + ".bk");
-                            sw.Write(s1);
+                            sw.Write(projTextWithRefs);
                             sw.Close();
                             sw.Dispose();
                             bIsBackUping = true;
@@ -334,8 +334,8 @@ namespace GBackupSolution.Core
                         File.Delete(SolutionFileBackup);
                         NeedToReplace = false;
                     }
-                    foreach (string os in DeleteList)
-                        File.Delete(os);
+                    foreach (string deleteFile in DeleteList)
+                        File.Delete(deleteFile);
 
                     return true;
                 }
