@@ -1,5 +1,6 @@
 using System.IO;
 using System.Xml.Serialization;
+using Ionic.Zlib;
 
 namespace GBackupSolution.Core
 {
@@ -33,7 +34,7 @@ namespace GBackupSolution.Core
             OtherBackupLocally = true;
             OtherPromptDone = true;
             BackupIncludeRef = false;
-            BackupCompresionLvl = 6;
+            BackupCompresionLvl = (int)CompressionLevel.Default;
             BackupPass = "";
             BackupIncludeUserStt = false;
             BackupPath = Path.Combine("$P", "Backup");
